@@ -242,6 +242,8 @@ namespace EfficientImageService
                 String CurrentFolderName = temp.Last();
 
                 Boolean IsResized = false;
+                // Set once a profile has written a resized copy.
+                Boolean Resized = false;
                 // Check if the file has already been resized.
                 foreach (Profile ResizeProfile in supportfunctions.Profiles)
                 {
@@ -295,6 +297,7 @@ namespace EfficientImageService
 
                                     SupportFunctions.DebugLog("Calling build : NewFile " + File + " DestPath " + DestPath, supportfunctions.DebugMode);
                                     job.Build(File, DestPath, JobOptions.PreserveTargetExtension);
+                                    Resized = true;
                                 }
                                 else
                                 {
@@ -310,14 +313,15 @@ namespace EfficientImageService
                             }
                         }
 
-                        // The original is deleted once for every configured folder whose name
-                        // starts the file's folder path and has DeleteAfterResize set, after all
-                        // profiles have run.
+                        // Once all profiles have run and at least one made a copy, the original is
+                        // deleted for every configured folder that holds the file's folder (itself
+                        // or a parent, not a sibling whose name only starts the same way) and has
+                        // DeleteAfterResize set.
                         foreach (EfficientImage.Folder FolderData in supportfunctions.Folders)
                         {
-                            if (Folder.StartsWith(FolderData.Name, StringComparison.InvariantCultureIgnoreCase))
+                            if ((Folder + Path.DirectorySeparatorChar).StartsWith(FolderData.Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                if (FolderData.DeleteAfterResize)
+                                if (FolderData.DeleteAfterResize && Resized)
                                 {
                                     System.IO.File.Delete(File);
                                 }

@@ -162,11 +162,18 @@ namespace EfficientImageService.Tests
         [Fact]
         public void ResizeThreadNamesBySizeAndDeletesTheOriginalWhenItsFolderSaysSo()
         {
-            var Service = this.Service(Folder("in", DeleteAfterResize: true), SizeInName: true);
-            Service.ResizeThread(MakeImage("in/a.png"));
+            var Service = this.Service(new[] { Folder("in", DeleteAfterResize: true), Folder("inbox") }, SizeInName: true);
+            foreach (string File in new[] { MakeImage("in/a.png"), MakeImage("in/small.png", 80, 60), MakeImage("inbox/b.png") })
+            {
+                Service.ResizeThread(File);
+            }
 
             Assert.Equal(new Size(100, 75), Output("in/Small/a_100x100.png"));
             Assert.False(File.Exists(Path.Combine(Root, "in/a.png")));
+            // An image that no profile resized, and one in a folder whose name only starts like
+            // "in", are kept.
+            Assert.True(File.Exists(Path.Combine(Root, "in/small.png")));
+            Assert.True(File.Exists(Path.Combine(Root, "inbox/b.png")));
         }
 
         [Fact]
