@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.ServiceProcess;
@@ -109,14 +110,15 @@ namespace EfficientImageService
             try
             {
                 SupportFunctions.DebugLog("In Startup Thread", supportfunctions.DebugMode);
+                var Watchers = new List<FileSystemWatcher>();
 
                 foreach(Folder FolderToMonitor in supportfunctions.Folders)
                 {
                     SupportFunctions.DebugLog("Creating watcher for folder " + FolderToMonitor, supportfunctions.DebugMode);
 
-                    // Each watcher is held only by this local variable and its event subscription,
-                    // so nothing here disposes it.
+                    // Each watcher is kept in Watchers and disposed once the service stops.
                     var w = new FileSystemWatcher(FolderToMonitor.Name);
+                    Watchers.Add(w);
                     //Watch for all file and directory name changes, changes to lastwrite timestamps and changes to lastaccess timestamps
                     w.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.CreationTime;
                     w.IncludeSubdirectories = FolderToMonitor.IncludeSubFolders;
@@ -137,6 +139,7 @@ namespace EfficientImageService
 
                 // Keeps the thread alive until OnStop clears Active.
                 while (Active == true) { Thread.Sleep(1000); }
+                foreach (var Watcher in Watchers) { Watcher.Dispose(); }
                 SupportFunctions.DebugLog("No longer active", supportfunctions.DebugMode);
             }
             catch (Exception ex)
@@ -339,7 +342,7 @@ namespace EfficientImageService
 
         /// <summary>
         /// Treats a file as locked when it cannot be opened exclusively or is still empty, so a
-        /// zero-length file keeps the caller waiting.
+        /// zero-length file keeps the caller waiting; a missing file is not locked.
         /// </summary>
         private bool IsFileLocked(string FileToCheck)
         {
@@ -353,6 +356,11 @@ namespace EfficientImageService
                     }
                     return true;
                 }
+            }
+            catch (IOException ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
+            {
+                // A file that is gone is not locked; opening it then fails and ends the thread
+                return false;
             }
             catch (IOException)
             {
