@@ -246,7 +246,7 @@ namespace EfficientImageService
 
                 Boolean IsResized = false;
                 // Set once a profile has written a resized copy.
-                Boolean Resized = false;
+                Boolean CopyMade = false;
                 // Check if the file has already been resized.
                 foreach (Profile ResizeProfile in supportfunctions.Profiles)
                 {
@@ -300,7 +300,7 @@ namespace EfficientImageService
 
                                     SupportFunctions.DebugLog("Calling build : NewFile " + File + " DestPath " + DestPath, supportfunctions.DebugMode);
                                     job.Build(File, DestPath, JobOptions.PreserveTargetExtension);
-                                    Resized = true;
+                                    CopyMade = true;
                                 }
                                 else
                                 {
@@ -324,7 +324,7 @@ namespace EfficientImageService
                         {
                             if ((Folder + Path.DirectorySeparatorChar).StartsWith(FolderData.Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                if (FolderData.DeleteAfterResize && Resized)
+                                if (FolderData.DeleteAfterResize && CopyMade)
                                 {
                                     System.IO.File.Delete(File);
                                 }
