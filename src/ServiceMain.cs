@@ -157,12 +157,9 @@ namespace EfficientImageService
             try
             {
                 Boolean IsResized = false;
-                string[] temp;
                 // A trailing separator leaves an empty last segment, so a path like "C:\in\" never
                 // matches a profile name.
-                temp = Folder.Split(Path.DirectorySeparatorChar);
-
-                String CurrentFolderName = temp.Last();
+                String CurrentFolderName = Folder.Split(Path.DirectorySeparatorChar).Last();
 
                 foreach (Profile ResizeProfile in supportfunctions.Profiles)
                 {
@@ -237,12 +234,10 @@ namespace EfficientImageService
                 String FileName = Path.GetFileNameWithoutExtension(File);
                 String Folder = Path.GetDirectoryName(File);
                 string Ext = System.IO.Path.GetExtension(File);
-                String[] temp;
-                temp = Folder.Split(Path.DirectorySeparatorChar);
 
                 // Files in a folder named after a profile are output from an earlier resize;
                 // skipping them stops the service from resizing its own results.
-                String CurrentFolderName = temp.Last();
+                String CurrentFolderName = Folder.Split(Path.DirectorySeparatorChar).Last();
 
                 Boolean IsResized = false;
                 // Set once a profile has written a resized copy.
