@@ -269,9 +269,7 @@ namespace EfficientImageService
                             SupportFunctions.DebugLog("ResizeThread : checking profile " + ResizeProfile.Name, supportfunctions.DebugMode);
 
                             // 1. Open the file as an image
-                            Image img = Image.FromFile(File);
-
-                            try
+                            using (Image img = Image.FromFile(File))
                             {
                                 // 2. Test if the image needs to be resized:
                                 if ((img.Height > ResizeProfile.Height) || (img.Width > ResizeProfile.Width))
@@ -300,13 +298,6 @@ namespace EfficientImageService
                                 else
                                 {
                                     SupportFunctions.DebugLog("ResizeThread : Image smaller - not resizing", supportfunctions.DebugMode);
-                                }
-                            }
-                            finally
-                            {
-                                if (img != null)
-                                {
-                                    img.Dispose();
                                 }
                             }
                         }
